@@ -207,7 +207,7 @@ namespace ZenteLin.Client
                 }
                 else
                 {
-                    targetUrl = string.Format("http://{0}:{1}/client/game.php?s={2}", serverHost, webPort, zoneId);
+                    targetUrl = string.Format("http://{0}:{1}/client/game.php?s={2}", hostNameOnly, webPort, zoneId);
                 }
 
                 Log("Target Game URL: " + targetUrl);

@@ -130,8 +130,7 @@ namespace ZenteLin.Client.Tests
             Assert.True(launcher.WaitForExit(20000));
             Assert.Equal(new[] { "prefs.js" }, Directory.GetFiles(Profile).Select(Path.GetFileName));
             string log = LogText;
-            Assert.Contains("Cleaned parent.lock", log);
-            Assert.True(log.IndexOf("Cleaned sessionstore.") < log.IndexOf("Starting Process"));
+            Assert.InRange(log.IndexOf("Cleaned parent.lock"), 0, log.IndexOf("Starting Process"));
         }
 
         [Fact]

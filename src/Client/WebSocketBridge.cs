@@ -131,9 +131,8 @@ namespace ZenteLin.Client
 
             using (ws)
             using (tcpClient)
+            using (var combinedCts = CancellationTokenSource.CreateLinkedTokenSource(token))
             {
-                var combinedCts = CancellationTokenSource.CreateLinkedTokenSource(token);
-
                 // TCP -> WS Bridge
                 var t1 = Task.Run(async () =>
                 {

@@ -106,7 +106,7 @@ namespace ZenteLin.Client
                 // 3. เริ่มสตาร์ท WebSocket-to-TCP Bridge เพื่อให้ Pale Moon ที่เป็น WebSocket ต่อเข้าเซิร์ฟเกมดิบ TCP ได้
                 WebSocketBridge bridge = null;
                 int bridgePort = 8011;
-                int.TryParse(gamePort, out bridgePort);
+                if (int.TryParse(gamePort, out int parsedPort)) bridgePort = parsedPort;
 
                 // Loop guard: if a gateway is already listening on 127.0.0.1:<GamePort>,
                 // a bridge is already running. Starting another one would forward
